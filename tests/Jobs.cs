@@ -50,8 +50,8 @@ public class Jobs
             r.Start();
             Assert.NotNull(Console());
             Launcher.Run("pkill", "-f " + Path.Combine(r.Dir, "server.mjs"));
-            Assert.Contains("本地服务已退出，请重新启动。", Launcher.Dialog());
-            Launcher.X("key Return");
+            Assert.True(Launcher.Dialog("本地服务已退出，请重新启动。"));
+            Launcher.Answer("Return");
             Assert.True(r.Ended());
         }
     }
@@ -62,8 +62,8 @@ public class Jobs
         using (var r = new Launcher())
         {
             r.Start("", r.Dir);
-            Assert.Contains("请先安装 Microsoft Edge，再打开本软件。", Launcher.Dialog());
-            Launcher.X("key Return");
+            Assert.True(Launcher.Dialog("请先安装 Microsoft Edge，再打开本软件。"));
+            Launcher.Answer("Return");
             Assert.True(r.Ended());
             Assert.Contains("startup failed", r.Log());
         }
@@ -78,12 +78,42 @@ public class Jobs
         try
         {
             r.Start();
-            Assert.Contains("本地服务未启动", Launcher.Dialog());
-            Launcher.X("key Return");
+            Assert.True(Launcher.Dialog("本地服务未启动"));
+            Launcher.Answer("Return");
             Assert.True(r.Ended());
             Assert.Contains("startup failed", r.Log());
         }
         finally { taken.Stop(); }
+    }
+
+    [Fact]
+    public void WrongServiceVersionFailsStart()
+    {
+        using (var r = new Launcher())
+        {
+            var server = Path.Combine(r.Dir, "server.mjs");
+            File.WriteAllText(server, File.ReadAllText(server).Replace("0.2.3", "0.2.30"));
+            r.Start();
+            Assert.True(Launcher.Dialog("本地服务版本不匹配。"));
+            Launcher.Answer("Return");
+            Assert.True(r.Ended());
+        }
+    }
+
+    [Fact]
+    public void ConsoleNeverSeenEndsLauncherAfter45s()
+    {
+        using (var r = new Launcher())
+        {
+            // An Edge that opens no window.
+            var edge = Path.Combine(r.Dir, "local", "Microsoft", "Edge", "Application");
+            Directory.CreateDirectory(edge);
+            File.Copy("/bin/true", Path.Combine(edge, "msedge.exe"));
+            r.Start("", Path.Combine(r.Dir, "local"));
+            Assert.False(r.Process.WaitForExit(40000));
+            Assert.True(r.Process.WaitForExit(15000));
+            Assert.Matches("window not detected\\s+\\S+ console closed", r.Log());
+        }
     }
 
     [Fact]
@@ -96,8 +126,8 @@ public class Jobs
             File.WriteAllText(Path.Combine(data, "launcher.log"), new string('x', 65537));
             File.WriteAllText(Path.Combine(r.Dir, "installed.tag"), "");
             r.Start("", Path.Combine(r.Dir, "local"));
-            Launcher.Dialog();
-            Launcher.X("key Return");
+            Assert.True(Launcher.Dialog("请先安装 Microsoft Edge"));
+            Launcher.Answer("Return");
             Assert.True(r.Ended());
             Assert.Matches("^\\S+ startup failed\\s+\\S+ console closed\\s*$", File.ReadAllText(Path.Combine(data, "launcher.log")));
             Assert.False(Directory.Exists(Path.Combine(r.Dir, "data")));
@@ -111,15 +141,35 @@ public class Jobs
         {
             var command = WebUtility.HtmlEncode("\"" + r.Exe + "\" --login");
             r.Start("--startup-settings");
-            Assert.Contains("当前状态：已关闭", Launcher.Dialog());
-            Launcher.X("key Return");
+            Assert.True(Launcher.Dialog("当前状态：已关闭"));
+            Launcher.Answer("Return");
             Assert.True(r.Ended());
             Assert.Contains(command, File.ReadAllText(r.RunKey));
             r.Start("--startup-settings");
-            Assert.Contains("当前状态：已开启", Launcher.Dialog());
-            Launcher.X("key Tab Return");
+            Assert.True(Launcher.Dialog("当前状态：已开启"));
+            Launcher.Answer("Tab Return");
             Assert.True(r.Ended());
             Assert.DoesNotContain(command, File.ReadAllText(r.RunKey));
+        }
+    }
+
+    [Fact]
+    public void StartupDisabledBySystemCountsAsOff()
+    {
+        using (var r = new Launcher())
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(r.RunKey));
+            File.WriteAllText(r.RunKey, "<values><value name=\"DravetixRadar\" type=\"string\">" + WebUtility.HtmlEncode("\"" + r.Exe + "\" --login") + "</value></values>");
+            var approved = Path.Combine(Path.GetDirectoryName(r.RunKey), "../explorer/startupapproved/run");
+            Directory.CreateDirectory(approved);
+            // First byte 3: switched off in Windows' startup settings.
+            File.WriteAllText(Path.Combine(approved, "values.xml"), "<values><value name=\"DravetixRadar\" type=\"bytearray\">AwAA</value></values>");
+            r.Start("--startup-settings");
+            Assert.True(Launcher.Dialog("当前状态：已关闭"));
+            Launcher.Answer("Return");
+            Assert.True(Launcher.Dialog("启动项已登记"));
+            Launcher.Answer("Return");
+            Assert.True(r.Ended());
         }
     }
 
@@ -173,13 +223,13 @@ public class Jobs
             r.Start();
             var console = Console();
             Launcher.Tray(3);
-            Assert.Contains("现在退出控制台？", Launcher.Dialog());
-            Launcher.X("key Tab Return");
+            Assert.True(Launcher.Dialog("现在退出控制台？"));
+            Launcher.Answer("Tab Return");
             Assert.False(r.Process.WaitForExit(2000));
             Assert.True(Answers(Health));
             Launcher.Tray(3);
-            Launcher.Dialog();
-            Launcher.X("key Return");
+            Assert.True(Launcher.Dialog("现在退出控制台？"));
+            Launcher.Answer("Return");
             Assert.True(r.Ended());
             Assert.True(Launcher.Until(() => Launcher.X("getwindowname " + console) == "", 5));
             Assert.False(Answers(Health));

@@ -79,14 +79,18 @@ sealed class Launcher : IDisposable
         return found;
     }
 
-    // The message box's text: Mono's message box copies it to the clipboard on Ctrl+C, and keeps the focus for the answer.
-    public static string Dialog()
+    static string dialog;
+
+    // Waits for a message box whose text holds text: Mono's message box copies its text to the clipboard on Ctrl+C.
+    public static bool Dialog(string text) =>
+        Until(() => (dialog = Window(n => n == Name)) != null && X("windowfocus --sync " + dialog + " key ctrl+c") == ""
+            && Run("xclip", "-o -selection clipboard").Contains(text));
+
+    // Answers the message box with keys (Return takes its default button, Tab moves on) and waits for it to close.
+    public static void Answer(string keys)
     {
-        var w = Window(n => n == Name);
-        Assert.NotNull(w);
-        X("windowfocus --sync " + w + " key ctrl+c");
-        Thread.Sleep(300);
-        return Run("xclip", "-o -selection clipboard");
+        X("key " + keys);
+        Until(() => !Visible().Contains(dialog));
     }
 
     // Right-clicks the icon at the right end of trayer's panel, then the menu's item at index item (24 px each);
