@@ -11,6 +11,15 @@ public class Jobs
 {
     const string Health = "http://127.0.0.1:18273/health";
     static string Console() => Launcher.Window(n => Regex.IsMatch(n, @"\[[0-9a-f]{10}\]"));
+
+    // The launcher shows message, and ends once it is answered.
+    static void ShowsAndEnds(Launcher r, string message)
+    {
+        Assert.True(Launcher.Dialog(message));
+        Launcher.Answer("Return");
+        Assert.True(r.Ended());
+    }
+
     static bool Answers(string url) { try { new WebClient().DownloadString(url); return true; } catch (WebException) { return false; } }
 
     [Fact]
@@ -50,9 +59,7 @@ public class Jobs
             r.Start();
             Assert.NotNull(Console());
             Launcher.Run("pkill", "-f " + Path.Combine(r.Dir, "server.mjs"));
-            Assert.True(Launcher.Dialog("本地服务已退出，请重新启动。"));
-            Launcher.Answer("Return");
-            Assert.True(r.Ended());
+            ShowsAndEnds(r, "本地服务已退出，请重新启动。");
         }
     }
 
@@ -62,9 +69,7 @@ public class Jobs
         using (var r = new Launcher())
         {
             r.Start("", r.Dir);
-            Assert.True(Launcher.Dialog("请先安装 Microsoft Edge，再打开本软件。"));
-            Launcher.Answer("Return");
-            Assert.True(r.Ended());
+            ShowsAndEnds(r, "请先安装 Microsoft Edge，再打开本软件。");
             Assert.Contains("startup failed", r.Log());
         }
     }
@@ -78,9 +83,7 @@ public class Jobs
         try
         {
             r.Start();
-            Assert.True(Launcher.Dialog("本地服务未启动"));
-            Launcher.Answer("Return");
-            Assert.True(r.Ended());
+            ShowsAndEnds(r, "本地服务未启动");
             Assert.Contains("startup failed", r.Log());
         }
         finally { taken.Stop(); }
@@ -94,9 +97,7 @@ public class Jobs
             var server = Path.Combine(r.Dir, "server.mjs");
             File.WriteAllText(server, File.ReadAllText(server).Replace("0.2.3", "0.2.30"));
             r.Start();
-            Assert.True(Launcher.Dialog("本地服务版本不匹配。"));
-            Launcher.Answer("Return");
-            Assert.True(r.Ended());
+            ShowsAndEnds(r, "本地服务版本不匹配。");
         }
     }
 
@@ -126,9 +127,7 @@ public class Jobs
             File.WriteAllText(Path.Combine(data, "launcher.log"), new string('x', 65537));
             File.WriteAllText(Path.Combine(r.Dir, "installed.tag"), "");
             r.Start("", Path.Combine(r.Dir, "local"));
-            Assert.True(Launcher.Dialog("请先安装 Microsoft Edge"));
-            Launcher.Answer("Return");
-            Assert.True(r.Ended());
+            ShowsAndEnds(r, "请先安装 Microsoft Edge");
             Assert.Matches("^\\S+ startup failed\\s+\\S+ console closed\\s*$", File.ReadAllText(Path.Combine(data, "launcher.log")));
             Assert.False(Directory.Exists(Path.Combine(r.Dir, "data")));
         }
@@ -139,17 +138,14 @@ public class Jobs
     {
         using (var r = new Launcher())
         {
-            var command = WebUtility.HtmlEncode("\"" + r.Exe + "\" --login");
             r.Start("--startup-settings");
-            Assert.True(Launcher.Dialog("当前状态：已关闭"));
-            Launcher.Answer("Return");
-            Assert.True(r.Ended());
-            Assert.Contains(command, File.ReadAllText(r.RunKey));
+            ShowsAndEnds(r, "当前状态：已关闭");
+            Assert.Contains(r.Login, File.ReadAllText(r.RunKey));
             r.Start("--startup-settings");
             Assert.True(Launcher.Dialog("当前状态：已开启"));
             Launcher.Answer("Tab Return");
             Assert.True(r.Ended());
-            Assert.DoesNotContain(command, File.ReadAllText(r.RunKey));
+            Assert.DoesNotContain(r.Login, File.ReadAllText(r.RunKey));
         }
     }
 
@@ -158,18 +154,13 @@ public class Jobs
     {
         using (var r = new Launcher())
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(r.RunKey));
-            File.WriteAllText(r.RunKey, "<values><value name=\"DravetixRadar\" type=\"string\">" + WebUtility.HtmlEncode("\"" + r.Exe + "\" --login") + "</value></values>");
-            var approved = Path.Combine(Path.GetDirectoryName(r.RunKey), "../explorer/startupapproved/run");
-            Directory.CreateDirectory(approved);
+            r.SetValue("run", "string", r.Login);
             // First byte 3: switched off in Windows' startup settings.
-            File.WriteAllText(Path.Combine(approved, "values.xml"), "<values><value name=\"DravetixRadar\" type=\"bytearray\">AwAA</value></values>");
+            r.SetValue("explorer/startupapproved/run", "bytearray", Convert.ToBase64String(new byte[] { 3, 0, 0 }));
             r.Start("--startup-settings");
             Assert.True(Launcher.Dialog("当前状态：已关闭"));
             Launcher.Answer("Return");
-            Assert.True(Launcher.Dialog("启动项已登记"));
-            Launcher.Answer("Return");
-            Assert.True(r.Ended());
+            ShowsAndEnds(r, "启动项已登记");
         }
     }
 
@@ -178,13 +169,11 @@ public class Jobs
     {
         using (var r = new Launcher())
         {
-            var command = WebUtility.HtmlEncode("\"" + r.Exe + "\" --login");
-            Directory.CreateDirectory(Path.GetDirectoryName(r.RunKey));
-            File.WriteAllText(r.RunKey, "<values><value name=\"DravetixRadar\" type=\"string\">other.exe --login</value></values>");
+            r.SetValue("run", "string", "other.exe --login");
             r.Start();
             Assert.NotNull(Console());
             Launcher.Tray(1);
-            Assert.True(Launcher.Until(() => File.ReadAllText(r.RunKey).Contains(command)));
+            Assert.True(Launcher.Until(() => File.ReadAllText(r.RunKey).Contains(r.Login)));
             Launcher.Tray(1);
             Assert.True(Launcher.Until(() => !File.ReadAllText(r.RunKey).Contains("--login")));
         }
@@ -228,9 +217,7 @@ public class Jobs
             Assert.False(r.Process.WaitForExit(2000));
             Assert.True(Answers(Health));
             Launcher.Tray(3);
-            Assert.True(Launcher.Dialog("现在退出控制台？"));
-            Launcher.Answer("Return");
-            Assert.True(r.Ended());
+            ShowsAndEnds(r, "现在退出控制台？");
             Assert.True(Launcher.Until(() => Launcher.X("getwindowname " + console) == "", 5));
             Assert.False(Answers(Health));
         }

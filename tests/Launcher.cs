@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -17,7 +18,18 @@ sealed class Launcher : IDisposable
     public Process Process;
     public string Exe => Path.Combine(Dir, "Radar.exe");
     public string Home => Path.Combine(Dir, "home");
-    public string RunKey => Path.Combine(Home, ".mono/registry/CurrentUser/software/microsoft/windows/currentversion/run/values.xml");
+    public string RunKey => Key("run");
+    // The Run value that starts this copy at login, as Mono's registry file holds it.
+    public string Login => WebUtility.HtmlEncode("\"" + Exe + "\" --login");
+
+    string Key(string path) => Path.Combine(Home, ".mono/registry/CurrentUser/software/microsoft/windows/currentversion", path, "values.xml");
+
+    // Writes the launcher's value (named by its Key) into Mono's file for the registry key at path.
+    public void SetValue(string path, string type, string value)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(Key(path)));
+        File.WriteAllText(Key(path), "<values><value name=\"DravetixRadar\" type=\"" + type + "\">" + value + "</value></values>");
+    }
 
     public Launcher()
     {
