@@ -55,7 +55,10 @@ unsigned GetWindowThreadProcessId(Window w, int *pid)
     if (XResQueryClientIds(d, 1, &spec, &n, &ids) == Success)
     {
         for (long i = 0; i < n; i++)
-            if (XResGetClientPid(&ids[i]) > 0) *pid = XResGetClientPid(&ids[i]);
+        {
+            pid_t owner = XResGetClientPid(&ids[i]);
+            if (owner > 0) *pid = owner;
+        }
         XResClientIdsDestroy(n, ids);
     }
     return *pid;
