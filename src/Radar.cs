@@ -171,6 +171,8 @@ class Radar : ApplicationContext
             if (server != null && server.HasExited)
             {
                 Log("service stopped");
+                // Ticks keep arriving while the box is open, and each would show it again.
+                poll.Stop();
                 MessageBox.Show("本地服务已退出，请重新启动。", Name);
                 Quit();
             }
